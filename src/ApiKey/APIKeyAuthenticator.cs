@@ -98,8 +98,6 @@ internal class ApiKeyAuthenticator : IApiKeyAuthenticator
     }
     private TokenRequest CreateTokenRequest(string tokenEndpointUrl, string apiKey, string clientId, string clientSecret)
     {
-        // The scope parameter is always sent, and it is empty.
-        var scope = string.Empty;
         var request = new TokenRequest
         {
             Address = tokenEndpointUrl,
@@ -111,7 +109,7 @@ internal class ApiKeyAuthenticator : IApiKeyAuthenticator
         // The key is sent as a custom "ApiKey" parameter together with the custom grant type
         // "em2s_api_key".
         request.Parameters.Add("ApiKey", apiKey);
-        request.Parameters.Add("scope", scope);
+        request.Parameters.Add("scope", IdentityServerScope);
 
         return request;
     }
