@@ -21,7 +21,7 @@ public sealed class IdentityServerStubFixture
 {
     public IdentityServerStubFixture()
     {
-        Authority = $"http://127.0.0.1:{FreePort()}";
+        Authority = FreeAddress();
         var entryPoint = Assembly.Load("IdentityServer").EntryPoint;
         var args = new[] { "--urls", Authority, "--contentRoot", AppContext.BaseDirectory };
         _ = Task.Run(() => entryPoint.Invoke(null, new object[] { args }));
@@ -44,15 +44,22 @@ public sealed class IdentityServerStubFixture
     public string Authority { get; }
 
     /// <summary>
-    /// A loopback port where nothing listens once this returns
+    /// A loopback address where nothing listens once this returns
     /// </summary>
-    public static int FreePort()
+    public static string FreeAddress()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return port;
+        return $"http://127.0.0.1:{port}";
+    }
+
+    public static Task<HttpResponseMessage> SendAsync(HttpClient client, string path, params (string Name, string Value)[] headers)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
+        return client.SendAsync(request);
     }
 
     public async Task<string> RequestTokenAsync(string clientId, string clientSecret)

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using static Lordetro.Em2s.Identity.Tests.IdentityServerStubFixture;
 
 namespace Lordetro.Em2s.Identity.Tests;
 
@@ -25,38 +26,38 @@ public class JobTests
     [Fact]
     public async Task JwtAccessTokensAreValidatedAndAuthorizedByApplication()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
+        await using var app = await StartApiAsync(stub.Authority);
         var client = app.GetTestClient();
         var demoToken = await stub.RequestTokenAsync("demo_client", "demo-client-secret");
         var otherToken = await stub.RequestTokenAsync("other_client", "other-client-secret");
 
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/me", "Authorization", $"Bearer {demoToken}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(client, "/me", "Authorization", $"Bearer {otherToken}")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/authenticated", "Authorization", $"Bearer {otherToken}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/me", ("Authorization", $"Bearer {demoToken}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(client, "/me", ("Authorization", $"Bearer {otherToken}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/authenticated", ("Authorization", $"Bearer {otherToken}"))).StatusCode);
     }
 
     [Fact]
     public async Task ReferenceTokensAreIntrospected()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
+        await using var app = await StartApiAsync(stub.Authority);
         var client = app.GetTestClient();
         var referenceToken = await stub.RequestTokenAsync("demo_reference_client", "demo-reference-secret");
 
         Assert.DoesNotContain('.', referenceToken);
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/me", "Authorization", $"Bearer {referenceToken}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(client, "/me", "Authorization", "Bearer unknownhandle")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/me", ("Authorization", $"Bearer {referenceToken}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(client, "/me", ("Authorization", "Bearer unknownhandle"))).StatusCode);
     }
 
     [Fact]
     public async Task ApiKeysAreExchangedForTheirUser()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
+        await using var app = await StartApiAsync(stub.Authority);
         var client = app.GetTestClient();
 
-        var success = await SendAsync(client, "/me", "X-Api-Key", "alice-api-key");
+        var success = await SendAsync(client, "/me", ("X-Api-Key", "alice-api-key"));
         Assert.Equal("alice", await success.Content.ReadAsStringAsync());
 
-        var failure = await SendAsync(client, "/me", "X-Api-Key", "wrong-key");
+        var failure = await SendAsync(client, "/me", ("X-Api-Key", "wrong-key"));
         Assert.Equal(HttpStatusCode.Unauthorized, failure.StatusCode);
         Assert.Equal(
             new[] { "Authorization: Em2sApiKey", "X-Api-Key: {API key value}", "charset=\"UTF-8\"" },
@@ -66,21 +67,21 @@ public class JobTests
     [Fact]
     public async Task ApiKeyResultsAreCachedAndUsedWithoutTheServer()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
-        await SendAsync(app.GetTestClient(), "/me", "X-Api-Key", "bob-api-key");
+        await using var app = await StartApiAsync(stub.Authority);
+        await SendAsync(app.GetTestClient(), "/me", ("X-Api-Key", "bob-api-key"));
         var cachedToken = await app.Services.GetRequiredService<IDistributedCache>().GetAsync("Em2sApiKey_bob-api-key");
         Assert.NotNull(cachedToken);
 
-        await using var offline = await IdentityServerStubFixture.StartApiAsync($"http://127.0.0.1:{IdentityServerStubFixture.FreePort()}");
+        await using var offline = await StartApiAsync(FreeAddress());
         await offline.Services.GetRequiredService<IDistributedCache>().SetAsync("Em2sApiKey_bob-api-key", cachedToken);
-        var response = await SendAsync(offline.GetTestClient(), "/me", "X-Api-Key", "bob-api-key");
+        var response = await SendAsync(offline.GetTestClient(), "/me", ("X-Api-Key", "bob-api-key"));
         Assert.Equal("bob", await response.Content.ReadAsStringAsync());
     }
 
     [Fact]
     public async Task ApiKeyAuthenticatorFromTheAppsServices()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
+        await using var app = await StartApiAsync(stub.Authority);
         var authenticator = app.Services.GetRequiredService<IApiKeyAuthenticator>();
 
         var before = DateTime.UtcNow;
@@ -93,7 +94,7 @@ public class JobTests
         Assert.Equal(ApiKeyAuthenticator.FailureAtAuthenticatingApiKeyErrorMessage, (await authenticator.AuthenticateAsync("wrong-key")).ErrorMessage);
         await Assert.ThrowsAsync<ArgumentNullException>(() => authenticator.AuthenticateAsync(" "));
 
-        await using var offline = await IdentityServerStubFixture.StartApiAsync($"http://127.0.0.1:{IdentityServerStubFixture.FreePort()}");
+        await using var offline = await StartApiAsync(FreeAddress());
         var error = await offline.Services.GetRequiredService<IApiKeyAuthenticator>().AuthenticateAsync("alice-api-key");
         Assert.Equal(ApiKeyAuthenticator.DiscoveryDocumentNotFoundErrorMessage, error.ErrorMessage);
     }
@@ -127,12 +128,5 @@ public class JobTests
             change(options);
             Assert.Equal(message, Assert.Throws<ArgumentException>(() => authenticatorOptions.PostConfigure(null, options)).Message);
         }
-    }
-
-    internal static Task<HttpResponseMessage> SendAsync(HttpClient client, string path, string header, string value)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, path);
-        request.Headers.TryAddWithoutValidation(header, value);
-        return client.SendAsync(request);
     }
 }

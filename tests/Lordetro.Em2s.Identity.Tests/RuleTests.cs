@@ -8,6 +8,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using static Lordetro.Em2s.Identity.Tests.IdentityServerStubFixture;
 
 namespace Lordetro.Em2s.Identity.Tests;
 
@@ -28,25 +29,21 @@ public class RuleTests
     [Fact]
     public async Task RequestsAreForwardedByTheirCredentials()
     {
-        await using var app = await IdentityServerStubFixture.StartApiAsync(stub.Authority);
+        await using var app = await StartApiAsync(stub.Authority);
         var client = app.GetTestClient();
         var demoToken = await stub.RequestTokenAsync("demo_client", "demo-client-secret");
 
         // A bearer token wins over X-Api-Key.
-        var both = new HttpRequestMessage(HttpMethod.Get, "/me");
-        both.Headers.Add("Authorization", $"Bearer {demoToken}");
-        both.Headers.Add("X-Api-Key", "wrong-key");
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(both)).StatusCode);
+        var both = await SendAsync(client, "/me", ("Authorization", $"Bearer {demoToken}"), ("X-Api-Key", "wrong-key"));
+        Assert.Equal(HttpStatusCode.OK, both.StatusCode);
 
         // A malformed Authorization header is not taken for a bearer token, so X-Api-Key is used.
-        var malformed = new HttpRequestMessage(HttpMethod.Get, "/result");
-        malformed.Headers.TryAddWithoutValidation("Authorization", "Bearer not a token");
-        malformed.Headers.Add("X-Api-Key", "alice-api-key");
-        Assert.Equal("alice", await (await client.SendAsync(malformed)).Content.ReadAsStringAsync());
+        var malformed = await SendAsync(client, "/result", ("Authorization", "Bearer not a token"), ("X-Api-Key", "alice-api-key"));
+        Assert.Equal("alice", await malformed.Content.ReadAsStringAsync());
 
         // A blank X-Api-Key gives no result, asking no server.
-        await using var offline = await IdentityServerStubFixture.StartApiAsync($"http://127.0.0.1:{IdentityServerStubFixture.FreePort()}");
-        var blank = await JobTests.SendAsync(offline.GetTestClient(), "/result", "X-Api-Key", " ");
+        await using var offline = await StartApiAsync(FreeAddress());
+        var blank = await SendAsync(offline.GetTestClient(), "/result", ("X-Api-Key", " "));
         Assert.Equal("none", await blank.Content.ReadAsStringAsync());
     }
 
