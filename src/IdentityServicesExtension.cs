@@ -73,8 +73,9 @@ namespace Lordetro.Em2s.Identity
             builder.AddJwtBearer("Em2sBearerJwt", options =>
             {
                 options.Authority = resourceOptions.Authority.ToString();
-                // Metadata may be fetched over plain HTTP, so the authority can be an http URL.
-                options.RequireHttpsMetadata = false;
+                // Metadata and signing keys are fetched over HTTPS; an http authority is accepted
+                // only on this machine (loopback).
+                options.RequireHttpsMetadata = !resourceOptions.Authority.IsLoopback;
 
                 options.Audience = application.ApiResourceName;
 
@@ -102,7 +103,8 @@ namespace Lordetro.Em2s.Identity
                 options.Authority = resourceOptions.Authority.ToString();
                 options.ClientId = application.ApiResourceName;
                 options.ClientSecret = resourceOptions.ApplicationSecret;
-                options.DiscoveryPolicy = new DiscoveryPolicy { RequireHttps = false };
+                // Discovery and introspection need HTTPS, except for an authority on loopback.
+                options.DiscoveryPolicy = new DiscoveryPolicy { RequireHttps = !resourceOptions.Authority.IsLoopback };
 
                 // A zero or negative cache duration turns introspection caching off, so every
                 // opaque token is checked with the server.

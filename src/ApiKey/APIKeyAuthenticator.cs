@@ -61,9 +61,9 @@ internal class ApiKeyAuthenticator : IApiKeyAuthenticator
 
         // Throws if the authority is not an absolute URI.
         var authorityUri = new Uri(ApiKeyAuthenticatorOptions.Authority, UriKind.Absolute);
-        // HTTPS is required for discovery only when the authority itself uses https, so an http
-        // authority still works.
-        var requireHttpsForDiscovery = authorityUri.Scheme.Equals(Uri.UriSchemeHttps);
+        // HTTPS is required for discovery unless the authority is an http address on this machine
+        // (loopback), so the client secret and the key are not sent in plain text over a network.
+        var requireHttpsForDiscovery = authorityUri.Scheme.Equals(Uri.UriSchemeHttps) || !authorityUri.IsLoopback;
 
         var discoveryDocRequest = new DiscoveryDocumentRequest
         {

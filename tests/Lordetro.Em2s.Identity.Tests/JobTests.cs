@@ -34,6 +34,10 @@ public class JobTests
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/me", ("Authorization", $"Bearer {demoToken}"))).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(client, "/me", ("Authorization", $"Bearer {otherToken}"))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(client, "/authenticated", ("Authorization", $"Bearer {otherToken}"))).StatusCode);
+
+        // Signing keys are fetched over plain http only from this machine.
+        await using var remote = await StartApiAsync("http://identity.example");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => SendAsync(remote.GetTestClient(), "/me", ("Authorization", $"Bearer {demoToken}")));
     }
 
     [Fact]
