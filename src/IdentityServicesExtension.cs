@@ -82,9 +82,7 @@ namespace Lordetro.Em2s.Identity
                 // Only tokens whose type header is "at+jwt" are accepted, which rejects other JWTs
                 // such as identity tokens.
                 options.TokenValidationParameters.ValidTypes = new[] { "at+jwt" };
-                // The same skew value is assigned twice in one chained assignment; the effect is a
-                // single assignment.
-                options.TokenValidationParameters.ClockSkew = options.TokenValidationParameters.ClockSkew = resourceOptions.JwtValidationClockSkew;
+                options.TokenValidationParameters.ClockSkew = resourceOptions.JwtValidationClockSkew;
 
                 // With claim mapping turned off, claims keep their short names, so "name", "role",
                 // "scope" and "application" match the claim types the policies check.

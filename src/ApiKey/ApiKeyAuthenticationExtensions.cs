@@ -30,7 +30,7 @@ public static class ApiKeyAuthenticationExtensions
         authenticationBuilder.Services.Configure<ApiKeyAuthenticatorOptions>(options =>
         {
             // The authority is stored as a string, so the options carry no Uri instance.
-            options.Authority = ((IdentityServerOptions)identityServerOptions).Authority.ToString();
+            options.Authority = identityServerOptions.Authority.ToString();
             options.ClientId = IdentityApplicationInfo.Get(identityServerOptions.ApplicationName).ApiKeyClientId;
             options.ClientSecret = identityServerOptions.ApplicationSecret;
         });
