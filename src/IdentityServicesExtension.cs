@@ -47,7 +47,7 @@ namespace Lordetro.Em2s.Identity
             // the entry point that forwards to the other schemes.
             services
                 .AddSingleton(resourceOptions)
-                .AddAuthentication("Em2sBearerJwt")
+                .AddAuthentication(Em2sIdentityResourceDefaults.AuthenticationScheme)
                 .AddEm2sIdentityResource(resourceOptions);
 
             // Authorization is registered after authentication; the default policy depends on
@@ -70,7 +70,7 @@ namespace Lordetro.Em2s.Identity
             var application = IdentityApplicationInfo.Get(resourceOptions.ApplicationName);
 
             /* JWT authentication for access tokens */
-            builder.AddJwtBearer("Em2sBearerJwt", options =>
+            builder.AddJwtBearer(Em2sIdentityResourceDefaults.AuthenticationScheme, options =>
             {
                 options.Authority = resourceOptions.Authority.ToString();
                 // Metadata and signing keys are fetched over HTTPS; an http authority is accepted
@@ -96,7 +96,7 @@ namespace Lordetro.Em2s.Identity
             });
 
             /* Reference Token Authentication */
-            builder.AddOAuth2Introspection("Em2sBearerIntrospection", options =>
+            builder.AddOAuth2Introspection(Em2sIdentityResourceDefaults.IntrospectionAuthenticationScheme, options =>
             {
                 options.Authority = resourceOptions.Authority.ToString();
                 options.ClientId = application.ApiResourceName;
@@ -168,16 +168,16 @@ namespace Lordetro.Em2s.Identity
                     {
                         // A bearer credential with no dot cannot be a JWT, so it is treated as an
                         // opaque reference token and checked with the server.
-                        return "Em2sBearerIntrospection";
+                        return Em2sIdentityResourceDefaults.IntrospectionAuthenticationScheme;
                     }
                 }
                 else
                 {
                     // The X-Api-Key header is examined only when the Authorization scheme is not
                     // Bearer; when a bearer token is also sent, the bearer token wins.
-                    var apiKey = context.Request.Headers["X-Api-Key"];
+                    var apiKey = context.Request.Headers[Em2SApiKeyResourceDefaults.HeaderName];
                     // Check if the apiKey header is present and use it if it is
-                    if (apiKey.Any()) return "Em2sApiKey";
+                    if (apiKey.Any()) return Em2SApiKeyResourceDefaults.AuthenticationScheme;
                 }
 
                 // This result is also reached when there are no credentials or the header is

@@ -106,7 +106,7 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
 
         // A missing header gives no result rather than a failure, so other schemes or the
         // challenge can still apply.
-        if (!Request.Headers.TryGetValue("X-Api-Key", out StringValues totalMatching))
+        if (!Request.Headers.TryGetValue(Em2SApiKeyResourceDefaults.HeaderName, out StringValues totalMatching))
         {
             return AuthenticateResult.NoResult();
         }
@@ -193,7 +193,7 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
             }
         });
 
-        return new AuthenticationTicket(principal, properties, "Em2sApiKey");
+        return new AuthenticationTicket(principal, properties, Em2SApiKeyResourceDefaults.AuthenticationScheme);
     }
 }
 
