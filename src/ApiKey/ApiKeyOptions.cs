@@ -32,17 +32,17 @@ internal class ApiKeyAuthenticatorOptionsPostConfigureOptions : IPostConfigureOp
     /// <summary>
     /// The error message to use when the provided authority is not valid
     /// </summary>
-    public const string AuthorityMissingErrorMessage = $"The ApiKeyAuthenticatorOptions.Authority property is mandatory and cannot be null or white spaces";
+    public const string AuthorityMissingErrorMessage = "The ApiKeyAuthenticatorOptions.Authority property is mandatory and cannot be null or white spaces";
 
     /// <summary>
     /// The error message to use when the provided client id is not valid
     /// </summary>
-    public const string CliendIdMissingErrorMessage = $"The ApiKeyAuthenticatorOptions.ClientId property is mandatory and cannot be null or white spaces";
+    public const string CliendIdMissingErrorMessage = "The ApiKeyAuthenticatorOptions.ClientId property is mandatory and cannot be null or white spaces";
 
     /// <summary>
     /// The error message to use when the provided client secret is not valid
     /// </summary>
-    public const string ClientSecretMissingErrorMessage = $"The ApiKeyAuthenticatorOptions.ClientSecret property is mandatory and cannot be null or white spaces";
+    public const string ClientSecretMissingErrorMessage = "The ApiKeyAuthenticatorOptions.ClientSecret property is mandatory and cannot be null or white spaces";
 
     /// <inheritdoc />
     public void PostConfigure(string name, ApiKeyAuthenticatorOptions options)

@@ -22,17 +22,17 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
     /// <summary>
     /// The 'WWW-Authenticate' header for unauthorized responses including the scheme details
     /// </summary>
-    public static readonly string WwwAuthenticateXApiPart = $"X-Api-Key: {{API key value}}";
+    public static readonly string WwwAuthenticateXApiPart = "X-Api-Key: {API key value}";
 
     /// <summary>
     /// The 'WWW-Authenticate' header for unauthorized responses including the schema details
     /// </summary>
-    public static readonly string WwwAuthenticateHeaderSchemePart = $"Authorization: Em2sApiKey";
+    public static readonly string WwwAuthenticateHeaderSchemePart = "Authorization: Em2sApiKey";
 
     /// <summary>
     /// The 'WWW-Authenticate' header for unauthorized responses including the charset details
     /// </summary>
-    public static readonly string WwwAuthenticateHeaderChartsetPart = $"charset=\"UTF-8\"";
+    public static readonly string WwwAuthenticateHeaderChartsetPart = "charset=\"UTF-8\"";
 
     /// <summary>
     /// The complete 'WWW-Authenticate' header for unauthorized responses, in case of a failed authentication
