@@ -37,7 +37,7 @@ internal class ApiKeyAuthenticatorOptionsPostConfigureOptions : IPostConfigureOp
     /// <summary>
     /// The error message to use when the provided client id is not valid
     /// </summary>
-    public const string CliendIdMissingErrorMessage = "The ApiKeyAuthenticatorOptions.ClientId property is mandatory and cannot be null or white spaces";
+    public const string ClientIdMissingErrorMessage = "The ApiKeyAuthenticatorOptions.ClientId property is mandatory and cannot be null or white spaces";
 
     /// <summary>
     /// The error message to use when the provided client secret is not valid
@@ -51,7 +51,7 @@ internal class ApiKeyAuthenticatorOptionsPostConfigureOptions : IPostConfigureOp
         // resolved, not when a request is made.
         if (string.IsNullOrWhiteSpace(options.Authority)) throw new ArgumentException(AuthorityMissingErrorMessage);
 
-        if (string.IsNullOrWhiteSpace(options.ClientId)) throw new ArgumentException(CliendIdMissingErrorMessage);
+        if (string.IsNullOrWhiteSpace(options.ClientId)) throw new ArgumentException(ClientIdMissingErrorMessage);
 
         if (string.IsNullOrWhiteSpace(options.ClientSecret)) throw new ArgumentException(ClientSecretMissingErrorMessage);
     }

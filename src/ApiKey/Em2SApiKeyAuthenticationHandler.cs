@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Linq;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Lordetro.Em2s.Identity.ApiKey.Cache;
 using Lordetro.Em2s.Identity.Authentication.ApiKey;
@@ -106,14 +107,14 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
 
         // A missing header gives no result rather than a failure, so other schemes or the
         // challenge can still apply.
-        if (!Request.Headers.TryGetValue(Em2SApiKeyResourceDefaults.HeaderName, out StringValues totalMatching))
+        if (!Request.Headers.TryGetValue(Em2SApiKeyResourceDefaults.HeaderName, out StringValues apiKeyValues))
         {
             return AuthenticateResult.NoResult();
         }
 
-        var providedApiKey = totalMatching.FirstOrDefault();
+        var providedApiKey = apiKeyValues.FirstOrDefault();
         // An empty or whitespace-only first value is treated like a missing header.
-        if (totalMatching.Count == 0 || string.IsNullOrWhiteSpace(providedApiKey))
+        if (apiKeyValues.Count == 0 || string.IsNullOrWhiteSpace(providedApiKey))
         {
             return AuthenticateResult.NoResult();
         }
@@ -144,9 +145,7 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
         // Only results that passed the expiry check are cached.
         await CacheSuccessfulAuthentication(authenticationResult, now);
 
-        cachedTicket = CreateAuthenticationTicket(authenticationResult.User, authenticationResult.UserAccessToken);
-
-        return AuthenticateResult.Success(cachedTicket);
+        return AuthenticateResult.Success(CreateAuthenticationTicket(authenticationResult.User, authenticationResult.UserAccessToken));
     }
 
     private async Task CacheSuccessfulAuthentication(ApiKeyAuthenticationResult authenticationResult, DateTime now)
@@ -176,7 +175,7 @@ public class Em2SApiKeyAuthenticationHandler: AuthenticationHandler<Em2SApiKeyAu
         return CreateAuthenticationTicket(cachedApiKeyPrincipal?.Principal, cachedApiKeyPrincipal?.AccessToken);
     }
 
-    private AuthenticationTicket CreateAuthenticationTicket(System.Security.Claims.ClaimsPrincipal principal, string accessToken)
+    private AuthenticationTicket CreateAuthenticationTicket(ClaimsPrincipal principal, string accessToken)
     {
         // A ticket is never built without both a principal and a token.
         if (principal == null || string.IsNullOrWhiteSpace(accessToken)) return null;

@@ -124,7 +124,7 @@ public class JobTests
         foreach (var (change, message) in new (Action<ApiKeyAuthenticatorOptions>, string)[]
         {
             (o => o.Authority = " ", ApiKeyAuthenticatorOptionsPostConfigureOptions.AuthorityMissingErrorMessage),
-            (o => o.ClientId = null, ApiKeyAuthenticatorOptionsPostConfigureOptions.CliendIdMissingErrorMessage),
+            (o => o.ClientId = null, ApiKeyAuthenticatorOptionsPostConfigureOptions.ClientIdMissingErrorMessage),
             (o => o.ClientSecret = "", ApiKeyAuthenticatorOptionsPostConfigureOptions.ClientSecretMissingErrorMessage),
         })
         {

@@ -22,12 +22,12 @@ internal static class CacheExtensions
 
     internal static async Task<CachedApiKeyPrincipal> GetPrincipalAsync(this IDistributedCache cache, string apiKey)
     {
-        var accesstoken = await cache.GetAccessTokenAsync(apiKey);
+        var accessToken = await cache.GetAccessTokenAsync(apiKey);
         // An empty or whitespace token counts as a cache miss, so no principal is built from it.
-        if (string.IsNullOrWhiteSpace(accesstoken))
+        if (string.IsNullOrWhiteSpace(accessToken))
             return null;
 
-        return new CachedApiKeyPrincipal(ClaimsHelper.BuildPrincipal(accesstoken), accesstoken);
+        return new CachedApiKeyPrincipal(ClaimsHelper.BuildPrincipal(accessToken), accessToken);
     }
 
     internal static async Task SetAccessTokenAsync(this IDistributedCache cache, 
